@@ -1,0 +1,47 @@
+// Stand-in for the server a user points the webhook at: prints each POST, checks the signature, answers with a short text.
+using System.Net;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+
+int port = args.Length > 0 ? int.Parse(args[0]) : 8080;
+string secret = args.Length > 1 ? args[1] : "";
+var listener = new HttpListener();
+listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+listener.Start();
+Console.WriteLine($"Listening on http://127.0.0.1:{port}/");
+
+while (true)
+{
+    var ctx = listener.GetContext();
+    var body = new MemoryStream();
+    ctx.Request.InputStream.CopyTo(body);
+    string json = Encoding.UTF8.GetString(body.ToArray());
+    Console.WriteLine(json);
+    string answer;
+    string expected = Convert.ToHexStringLower(HMACSHA256.HashData(Encoding.UTF8.GetBytes(secret), body.ToArray()));
+    if (secret != "" && ctx.Request.Headers["X-Valheim-Signature"] != expected)
+    {
+        ctx.Response.StatusCode = 401;
+        answer = "bad signature";
+    }
+    else
+    {
+        try
+        {
+            var root = JsonDocument.Parse(json).RootElement;
+            var button = root.GetProperty("button");
+            string name = button.GetProperty("label").GetString();
+            if (name == "") name = button.GetProperty("id").GetString();
+            answer = $"{root.GetProperty("player").GetProperty("name").GetString()} pressed {name}";
+        }
+        catch (Exception e) when (e is JsonException || e is KeyNotFoundException || e is InvalidOperationException)
+        {
+            ctx.Response.StatusCode = 400;
+            answer = "bad payload";
+        }
+    }
+    Console.WriteLine($"-> {ctx.Response.StatusCode} {answer}");
+    ctx.Response.OutputStream.Write(Encoding.UTF8.GetBytes(answer));
+    ctx.Response.Close();
+}
