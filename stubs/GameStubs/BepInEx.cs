@@ -1,9 +1,5 @@
 // Stand-in for BepInEx: plugin attributes, the chainloader, config files and log sources.
-using System;
-using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
-using System.Linq;
 using System.Reflection;
 using BepInEx.Configuration;
 using BepInEx.Logging;
@@ -72,7 +68,6 @@ namespace BepInEx.Logging
 
 namespace BepInEx.Configuration
 {
-    /// <summary>An ini file: values are read from it, and it is written again with every bound entry.</summary>
     public class ConfigFile
     {
         private readonly string m_path;

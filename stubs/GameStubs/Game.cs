@@ -1,14 +1,9 @@
 // Stand-in for the game: its objects, ZDOs and a TCP connection between two games on this machine.
-using System;
 using System.Collections;
 using System.Collections.Concurrent;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
-using System.Threading;
 using UnityEngine;
 
 public static class StringExtensionMethods
@@ -16,7 +11,6 @@ public static class StringExtensionMethods
     public static int GetStableHashCode(this string s) => s.Aggregate(5381, (h, c) => unchecked(h * 33 ^ c));
 }
 
-/// <summary>The game's singletons, the local player and the vanilla prefabs (under an inactive parent).</summary>
 public static class Game
 {
     public static void Start(string playerName, string language)
@@ -69,7 +63,6 @@ public class ZPackage
     public byte[] GetArray() => m_stream.ToArray();
 }
 
-/// <summary>One connection: frames of kind and bytes, read on a thread of its own.</summary>
 public class ZSocket
 {
     private readonly TcpClient m_tcp;
@@ -104,13 +97,12 @@ public class ZNetPeer
     public ZSocket m_socket;
 }
 
-/// <summary>The host listens on 127.0.0.1; a client connects and says hello. Messages are handled by kind on the main loop.</summary>
 public class ZNet : MonoBehaviour
 {
     public static ZNet instance;
     public static event Action<ZNetPeer> OnNewPeer;
     private static readonly Dictionary<string, Action<ZNetPeer, ZPackage>> s_handlers = new();
-    private readonly ConcurrentQueue<(ZSocket, string, byte[])> m_inbox = new ConcurrentQueue<(ZSocket, string, byte[])>();
+    private readonly ConcurrentQueue<(ZSocket, string, byte[])> m_inbox = new();
     internal readonly List<ZNetPeer> m_peers = new();
     private bool m_server;
 
@@ -187,7 +179,6 @@ public class ZDO
     public void SetOwner(long uid) { m_owner = uid; ZDOMan.instance.Changed(this); }
 }
 
-/// <summary>Keeps the ZDOs: a change goes to the server, which passes it on to the other clients; a joining client gets all.</summary>
 public class ZDOMan
 {
     public static ZDOMan instance;
@@ -240,7 +231,6 @@ public class ZDOMan
     }
 }
 
-/// <summary>The network prefabs by name hash, and the object standing for each ZDO.</summary>
 public class ZNetScene
 {
     public static ZNetScene instance;
@@ -303,18 +293,16 @@ public interface TextReceiver { string GetText(); void SetText(string text); }
 
 public class MessageHud
 {
-    public enum MessageType { TopLeft = 1, Center = 2 }
+    public enum MessageType { Center }
     public static MessageHud instance;
     public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null, bool insertFront = false, bool localize = true) =>
         Console.WriteLine("HUD: " + (localize ? Localization.instance.Localize(text) : text));
 }
 
-/// <summary>Texts by language: a $token falls back to English and stays as it is when unknown.</summary>
 public class Localization
 {
-    public static Localization instance { get; } = new Localization();
-    private readonly Dictionary<string, Dictionary<string, string>> m_words = new Dictionary<string, Dictionary<string, string>>
-        { ["English"] = new Dictionary<string, string> { ["KEY_Use"] = "E", ["KEY_AltPlace"] = "Left Shift" } };
+    public static Localization instance { get; } = new();
+    private readonly Dictionary<string, Dictionary<string, string>> m_words = new() { ["English"] = new() { ["KEY_Use"] = "E", ["KEY_AltPlace"] = "Left Shift" } };
     private string m_language = "English";
 
     public void SetLanguage(string language) => m_language = language;
@@ -323,12 +311,11 @@ public class Localization
 
     public void AddWord(string language, string key, string text)
     {
-        if (!m_words.TryGetValue(language, out var words)) m_words[language] = words = new Dictionary<string, string>();
+        if (!m_words.TryGetValue(language, out var words)) m_words[language] = words = new();
         words[key] = text;
     }
 }
 
-/// <summary>A ward: only its owner may use what stands within its radius.</summary>
 public class PrivateArea : MonoBehaviour
 {
     private static readonly List<PrivateArea> s_wards = new();

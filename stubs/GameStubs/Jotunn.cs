@@ -1,8 +1,5 @@
 // Stand-in for Jotunn: the managers and entities the mod calls, working on the game's stand-in.
-using System;
 using System.Collections;
-using System.Collections.Generic;
-using System.Linq;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using Jotunn.Configs;
@@ -87,7 +84,6 @@ namespace Jotunn.Managers
         internal static readonly Transform Container = new GameObject("PrefabContainer").transform;
         static PrefabManager() => Container.gameObject.SetActive(false);
 
-        /// <summary>The host calls this once the game has its vanilla prefabs.</summary>
         public static void FireVanillaPrefabsAvailable() => OnVanillaPrefabsAvailable?.Invoke();
     }
 

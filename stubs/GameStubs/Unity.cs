@@ -1,9 +1,6 @@
 // Stand-in for Unity: objects, components, coroutines and the clock, without rendering or physics.
-using System;
 using System.Collections;
-using System.Collections.Generic;
 using System.Diagnostics;
-using System.Linq;
 using System.Reflection;
 
 namespace UnityEngine;
@@ -159,7 +156,6 @@ public class MonoBehaviour : Component
 
     public void StopCoroutine(Coroutine routine) => s_running.Remove(routine);
 
-    /// <summary>The host calls this once a frame: advances the clock and resumes the running coroutines.</summary>
     public static void Frame()
     {
         float now = Time.realtimeSinceStartup;

@@ -1,10 +1,5 @@
 // Stand-in for Unity's web requests: real HTTP through HttpClient.
-using System;
-using System.Collections.Generic;
-using System.Net.Http;
 using System.Text;
-using System.Threading;
-using System.Threading.Tasks;
 
 namespace UnityEngine.Networking;
 
