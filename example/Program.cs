@@ -13,25 +13,17 @@ public static class Program
 {
     private static readonly ConcurrentQueue<string> s_lines = new ConcurrentQueue<string>();
     private static float s_waitUntil;
-
     public static int Main(string[] args)
     {
-        if (args.Length == 0 || (args[0] != "host" && args[0] != "join"))
-        {
-            Console.WriteLine("usage: example host|join [port] [--name <player>] [--lang <language>]");
-            return 1;
-        }
         bool host = args[0] == "host";
         int port = args.Length > 1 && int.TryParse(args[1], out int p) ? p : 2456;
         Start(host, port, Option(args, "--name") ?? (host ? "Host" : "Client"), Option(args, "--lang") ?? "English");
-
         new Thread(() =>
         {
             string line;
             while ((line = Console.ReadLine()) != null) s_lines.Enqueue(line);
             s_lines.Enqueue("quit");
         }) { IsBackground = true }.Start();
-
         while (true)
         {
             Frames(0f);
@@ -45,7 +37,6 @@ public static class Program
         return i >= 0 && i + 1 < args.Length ? args[i + 1] : null;
     }
 
-    /// <summary>The game's start order: BepInEx loads the mod, the game makes its prefabs, Jotunn's event, the network.</summary>
     public static void Start(bool host, int port, string playerName, string language)
     {
         Chainloader.LoadPlugins(typeof(WebhookButton).Assembly);
@@ -56,12 +47,10 @@ public static class Program
             ZNet.instance.StartHost(port);
             return;
         }
-        // as in the game, the player plays once the server has answered
         ZNet.instance.Connect(port);
         while (ZNet.instance.GetServerPeer() == null) Frames(0.016f);
     }
 
-    /// <summary>Runs frames in real time for the given seconds.</summary>
     public static void Frames(float seconds)
     {
         float end = Time.realtimeSinceStartup + seconds;
@@ -72,14 +61,12 @@ public static class Program
         } while (Time.realtimeSinceStartup < end);
     }
 
-    /// <summary>Builds the button from the Hammer's piece table, as the player's build mode does.</summary>
     public static GameObject Place(Vector3 at)
     {
         var table = ZNetScene.instance.GetPrefab("Hammer").GetComponent<PieceTable>();
         return UnityEngine.Object.Instantiate(table.m_pieces.Find(p => p.name == "piece_webhookbutton"), at, Quaternion.identity);
     }
 
-    /// <summary>A ward owned by somebody else.</summary>
     public static void Ward(Vector3 at)
     {
         var ward = new GameObject("guard_stone");
@@ -87,7 +74,6 @@ public static class Program
         ward.AddComponent<PrivateArea>().m_ownerName = "Stranger";
     }
 
-    /// <summary>Runs one typed line; false to stop.</summary>
     public static bool Run(string line)
     {
         if (TextInput.instance.IsVisible())
@@ -105,7 +91,7 @@ public static class Program
         {
             case "place":
                 var at = w.Length == 4 ? new Vector3(F(w[1]), F(w[2]), F(w[3])) : me + new Vector3(0f, 0f, 2f);
-                Console.WriteLine("Placed " + Place(at).GetComponent<ZNetView>().GetZDO().m_uid + " at " + at);
+                Console.WriteLine("Placed " + Place(at).GetComponent<ZNetView>().GetZDO().m_uid);
                 break;
             case "hover" when button != null: Console.WriteLine(button.GetHoverText()); break;
             case "press" when button != null: button.Interact(player, false, false); break;

@@ -16,15 +16,13 @@ namespace BepInEx
     public class BepInDependency : Attribute
     {
         public enum DependencyFlags { HardDependency = 1 }
-        public readonly string DependencyGUID;
-        public BepInDependency(string guid, DependencyFlags flags) => DependencyGUID = guid;
+        public BepInDependency(string guid, DependencyFlags flags) { }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
     {
         protected ManualLogSource Logger { get; }
         public ConfigFile Config { get; }
-
         protected BaseUnityPlugin()
         {
             var info = GetType().GetCustomAttribute<BepInPlugin>();
@@ -39,17 +37,10 @@ namespace BepInEx.Bootstrap
     public static class Chainloader
     {
         public static readonly List<BaseUnityPlugin> Plugins = new();
-
-        // each plugin of the assembly goes on a GameObject of its own, unless a hard dependency is missing
         public static void LoadPlugins(Assembly assembly)
         {
             foreach (var type in assembly.GetTypes().Where(t => t.IsSubclassOf(typeof(BaseUnityPlugin)) && t.IsDefined(typeof(BepInPlugin))))
-            {
-                var loaded = Plugins.Select(p => p.GetType().GetCustomAttribute<BepInPlugin>().GUID).Append(Jotunn.Main.ModGuid);
-                var missing = type.GetCustomAttributes<BepInDependency>().FirstOrDefault(d => !loaded.Contains(d.DependencyGUID));
-                if (missing != null) new ManualLogSource("BepInEx").LogError($"Could not load {type.Name}: missing {missing.DependencyGUID}");
-                else Plugins.Add((BaseUnityPlugin)new GameObject(type.Name).AddComponent(type));
-            }
+                Plugins.Add((BaseUnityPlugin)new GameObject(type.Name).AddComponent(type));
         }
     }
 }
@@ -73,7 +64,6 @@ namespace BepInEx.Configuration
         private readonly string m_path;
         private readonly Dictionary<string, string> m_read = new();
         public readonly List<ConfigEntryBase> Entries = new();
-
         public ConfigFile(string path)
         {
             string section = "";
@@ -87,7 +77,6 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
             Bind(section, key, defaultValue, new ConfigDescription(description));
-
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription description)
         {
             var entry = new ConfigEntry<T> { Section = section, Key = key, Description = description, Value = defaultValue };
@@ -106,8 +95,6 @@ namespace BepInEx.Configuration
         public ConfigDescription Description;
         public abstract object BoxedValue { get; set; }
         public string GetSerializedValue() => Convert.ToString(BoxedValue, CultureInfo.InvariantCulture);
-
-        // a text that does not parse keeps the value
         public void SetSerializedValue(string text)
         {
             try { BoxedValue = Convert.ChangeType(text, BoxedValue.GetType(), CultureInfo.InvariantCulture); }

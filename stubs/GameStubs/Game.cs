@@ -45,7 +45,6 @@ public class ZPackage
     private readonly MemoryStream m_stream = new();
     private readonly BinaryWriter m_writer;
     private readonly BinaryReader m_reader;
-
     public ZPackage() => (m_writer, m_reader) = (new BinaryWriter(m_stream), new BinaryReader(m_stream));
     public ZPackage(byte[] data) : this() { m_writer.Write(data); m_stream.Position = 0; }
     public void Write(byte v) => m_writer.Write(v);
@@ -67,7 +66,6 @@ public class ZSocket
 {
     private readonly TcpClient m_tcp;
     private readonly BinaryWriter m_out;
-
     internal ZSocket(TcpClient tcp, Action<ZSocket, string, byte[]> received)
     {
         (m_tcp, m_out) = (tcp, new BinaryWriter(tcp.GetStream()));
@@ -80,7 +78,6 @@ public class ZSocket
     }
 
     public string GetHostName() => ((IPEndPoint)m_tcp.Client.RemoteEndPoint).Address.ToString();
-
     internal void Send(string kind, ZPackage pkg)
     {
         byte[] data = pkg.GetArray();
@@ -105,13 +102,11 @@ public class ZNet : MonoBehaviour
     private readonly ConcurrentQueue<(ZSocket, string, byte[])> m_inbox = new();
     internal readonly List<ZNetPeer> m_peers = new();
     private bool m_server;
-
     public static void Register(string kind, Action<ZNetPeer, ZPackage> handler) => s_handlers[kind] = handler;
     public bool IsServer() => m_server;
     public ZNetPeer GetServerPeer() => m_server ? null : m_peers.FirstOrDefault();
     public ZNetPeer GetPeer(long uid) => m_peers.Find(p => p.m_uid == uid);
     public void Send(ZNetPeer peer, string kind, ZPackage pkg) => peer.m_socket.Send(kind, pkg);
-
     public void StartHost(int port)
     {
         var listener = new TcpListener(IPAddress.Loopback, port);
@@ -128,7 +123,6 @@ public class ZNet : MonoBehaviour
     }
 
     private ZSocket Open(TcpClient tcp) => new ZSocket(tcp, (socket, kind, data) => m_inbox.Enqueue((socket, kind, data)));
-
     private static void SendHello(ZSocket socket)
     {
         var pkg = new ZPackage();
@@ -150,11 +144,10 @@ public class ZNet : MonoBehaviour
     {
         var peer = m_peers.Find(p => p.m_socket == socket);
         var pkg = kind == null ? null : new ZPackage(data);
-        if (kind == null && peer != null && m_peers.Remove(peer)) Console.WriteLine(peer.m_playerName + " disconnected");
+        if (kind == null && peer != null) m_peers.Remove(peer);
         else if (kind == "hello")
         {
             m_peers.Add(peer = new ZNetPeer { m_uid = pkg.ReadLong(), m_playerName = pkg.ReadString(), m_socket = socket });
-            Console.WriteLine(peer.m_playerName + " connected");
             if (!m_server) return;
             SendHello(socket);
             OnNewPeer?.Invoke(peer);
@@ -170,7 +163,6 @@ public class ZDO
     internal int m_prefab;
     internal Vector3 m_position;
     internal readonly Dictionary<string, string> m_strings = new();
-
     public long GetOwner() => m_owner;
     public int GetPrefab() => m_prefab;
     public Vector3 GetPosition() => m_position;
@@ -185,10 +177,8 @@ public class ZDOMan
     private static readonly long s_sessionID = new System.Random().Next(1, int.MaxValue);
     private readonly Dictionary<ZDOID, ZDO> m_objects = new();
     private uint m_nextId;
-
     public static long GetSessionID() => s_sessionID;
     public ZDO GetZDO(ZDOID id) => m_objects.TryGetValue(id, out var zdo) ? zdo : null;
-
     public ZDOMan()
     {
         ZNet.Register("zdo", Receive);
@@ -236,11 +226,9 @@ public class ZNetScene
     public static ZNetScene instance;
     public readonly Dictionary<ZDOID, ZNetView> m_instances = new();
     private readonly Dictionary<int, GameObject> m_namedPrefabs = new();
-
     public void AddPrefab(GameObject prefab) => m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
     public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
     public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out var prefab) ? prefab : null;
-
     public GameObject CreateObject(ZDO zdo)
     {
         ZNetView.s_initZDO = zdo;
@@ -253,8 +241,6 @@ public class ZNetView : MonoBehaviour
 {
     internal static ZDO s_initZDO;
     private ZDO m_zdo;
-
-    // binds the ZDO it is made for, else makes a new one owned by this session
     private void Awake()
     {
         m_zdo = s_initZDO ?? ZDOMan.instance.CreateNewZDO(transform.position, gameObject.name.Replace("(Clone)", "").GetStableHashCode());
@@ -304,16 +290,10 @@ public class Localization
     public static Localization instance { get; } = new();
     private readonly Dictionary<string, Dictionary<string, string>> m_words = new() { ["English"] = new() { ["KEY_Use"] = "E", ["KEY_AltPlace"] = "Left Shift" } };
     private string m_language = "English";
-
     public void SetLanguage(string language) => m_language = language;
     public string Localize(string text) => Regex.Replace(text, @"\$(\w+)", m => Find(m_language, m.Groups[1].Value) ?? Find("English", m.Groups[1].Value) ?? m.Value);
     private string Find(string language, string key) => m_words.TryGetValue(language, out var words) && words.TryGetValue(key, out string t) ? t : null;
-
-    public void AddWord(string language, string key, string text)
-    {
-        if (!m_words.TryGetValue(language, out var words)) m_words[language] = words = new();
-        words[key] = text;
-    }
+    public void AddWord(string language, string key, string text) => (m_words.TryGetValue(language, out var words) ? words : m_words[language] = new())[key] = text;
 }
 
 public class PrivateArea : MonoBehaviour
@@ -321,9 +301,7 @@ public class PrivateArea : MonoBehaviour
     private static readonly List<PrivateArea> s_wards = new();
     public string m_ownerName;
     public float m_radius = 10f;
-
     private void Awake() => s_wards.Add(this);
-
     public static bool CheckAccess(Vector3 point, float radius = 0f, bool flash = true, bool wardCheck = false)
     {
         var ward = s_wards.Find(w => Vector3.Distance(w.transform.position, point) < w.m_radius + radius && w.m_ownerName != Player.m_localPlayer.GetPlayerName());
@@ -336,16 +314,13 @@ public class TextInput
 {
     public static TextInput instance;
     private TextReceiver m_receiver;
-
     public bool IsVisible() => m_receiver != null;
-
     public void RequestText(TextReceiver receiver, string topic, int charLimit)
     {
         m_receiver = receiver;
         Console.WriteLine($"{Localization.instance.Localize(topic)} (up to {charLimit} characters):");
     }
 
-    // the submitted line goes to the receiver as typed
     public void Submit(string text)
     {
         var receiver = m_receiver;

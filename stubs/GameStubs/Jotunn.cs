@@ -47,8 +47,6 @@ namespace Jotunn.Entities
         public readonly GameObject PiecePrefab;
         public readonly Piece Piece;
         public readonly string PieceTable;
-
-        // a clone of the vanilla prefab under the prefab container, with the config applied to its Piece
         public CustomPiece(string name, string basePieceName, PieceConfig config)
         {
             var source = ZNetScene.instance.GetPrefab(basePieceName);
@@ -83,14 +81,12 @@ namespace Jotunn.Managers
         public static event Action OnVanillaPrefabsAvailable;
         internal static readonly Transform Container = new GameObject("PrefabContainer").transform;
         static PrefabManager() => Container.gameObject.SetActive(false);
-
         public static void FireVanillaPrefabsAvailable() => OnVanillaPrefabsAvailable?.Invoke();
     }
 
     public class PieceManager
     {
         public static readonly PieceManager Instance = new();
-
         public void AddPiece(CustomPiece piece)
         {
             ZNetScene.instance.GetPrefab(piece.PieceTable).GetComponent<PieceTable>().m_pieces.Add(piece.PiecePrefab);
@@ -107,8 +103,6 @@ namespace Jotunn.Managers
     public class NetworkManager
     {
         public static readonly NetworkManager Instance = new();
-
-        // config sync: a joining client gets the server's values of the admin-only entries
         private NetworkManager()
         {
             ZNet.OnNewPeer += peer =>
@@ -130,8 +124,6 @@ namespace Jotunn.Managers
 
         private static IEnumerable<ConfigEntryBase> AdminOnly() => Chainloader.Plugins.SelectMany(p => p.Config.Entries)
             .Where(e => e.Description.Tags.Any(t => t.GetType().GetField("IsAdminOnly")?.GetValue(t) is true));
-
-        // on arrival the server handler runs on the server, the client handler elsewhere, as a coroutine
         public CustomRPC AddRPC(string name, Func<long, ZPackage, IEnumerator> serverReceive, Func<long, ZPackage, IEnumerator> clientReceive)
         {
             ZNet.Register("rpc." + name, (peer, pkg) => Main.Instance.StartCoroutine((ZNet.instance.IsServer() ? serverReceive : clientReceive)(peer.m_uid, pkg)));
@@ -147,8 +139,6 @@ namespace Jotunn.Managers
     public class RenderManager
     {
         public static readonly RenderManager Instance = new();
-
-        // no renderer: a blank sprite named after the prefab
         public Sprite Render(GameObject target, Quaternion rotation) => new Sprite { name = target.name };
     }
 }

@@ -7,11 +7,10 @@ namespace UnityEngine;
 
 public class Object
 {
+    internal const BindingFlags Declared = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
     public virtual string name { get; set; }
     public static GameObject Instantiate(GameObject original, Transform parent) => Clone(original, parent, null);
     public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation) => Clone(original, null, position);
-
-    // deep copy; fields that point into the hierarchy point at the copies; Awake runs when active
     private static GameObject Clone(GameObject original, Transform parent, Vector3? position)
     {
         var map = new Dictionary<object, object>();
@@ -20,7 +19,7 @@ public class Object
         if (position.HasValue) copy.transform.position = position.Value;
         foreach (var pair in map.Where(p => p.Key is Component && !(p.Key is Transform)))
             for (var t = pair.Key.GetType(); t != typeof(MonoBehaviour) && t != typeof(Component); t = t.BaseType)
-                foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                foreach (var f in t.GetFields(Declared))
                 {
                     object v = f.GetValue(pair.Key);
                     f.SetValue(pair.Value, v != null && map.TryGetValue(v, out var m) ? m : v);
@@ -50,12 +49,10 @@ public class GameObject : Object
     internal readonly List<Component> m_components = new();
     internal bool m_active = true;
     public int layer;
-
     public GameObject(string name = "New Game Object") => Add(new Transform()).name = name;
     public Transform transform => (Transform)m_components[0];
     public bool activeSelf => m_active;
     public bool activeInHierarchy => m_active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-
     public static GameObject CreatePrimitive(PrimitiveType type)
     {
         var go = new GameObject(type.ToString());
@@ -65,7 +62,6 @@ public class GameObject : Object
     }
 
     public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
-
     public Component AddComponent(Type type)
     {
         var c = Add((Component)Activator.CreateInstance(type, true));
@@ -84,7 +80,6 @@ public class GameObject : Object
     public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
     public T[] GetComponentsInChildren<T>(bool includeInactive) => !includeInactive && !activeInHierarchy ? new T[0]
         : m_components.OfType<T>().Concat(transform.m_children.SelectMany(c => c.gameObject.GetComponentsInChildren<T>(includeInactive))).ToArray();
-
     public void SetActive(bool value)
     {
         m_active = value;
@@ -113,8 +108,6 @@ public class Transform : Component
     internal readonly List<Transform> m_children = new();
     public Transform parent { get; private set; }
     public Vector3 localPosition, localEulerAngles, localScale = new Vector3(1f, 1f, 1f);
-
-    // the parents' rotation and scale are not applied
     public Vector3 position
     {
         get => parent == null ? localPosition : parent.position + localPosition;
@@ -136,14 +129,12 @@ public class MonoBehaviour : Component
 {
     private static readonly List<Coroutine> s_running = new();
     private bool m_awake;
-
     internal override void Awaken()
     {
         if (m_awake) return;
         m_awake = true;
-        var flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
         for (var t = GetType(); t != typeof(MonoBehaviour); t = t.BaseType)
-            if (t.GetMethod("Awake", flags) is MethodInfo awake) { awake.Invoke(this, null); return; }
+            if (t.GetMethod("Awake", Declared) is MethodInfo awake) { awake.Invoke(this, null); return; }
     }
 
     public Coroutine StartCoroutine(IEnumerator routine)
@@ -155,7 +146,6 @@ public class MonoBehaviour : Component
     }
 
     public void StopCoroutine(Coroutine routine) => s_running.Remove(routine);
-
     public static void Frame()
     {
         float now = Time.realtimeSinceStartup;
@@ -172,8 +162,6 @@ public sealed class Coroutine
 {
     internal readonly Stack<IEnumerator> m_stack = new();
     private Func<bool> m_wait;
-
-    // runs to the next yield; false once the routine has ended
     internal bool Step()
     {
         while (m_stack.Count > 0)
@@ -246,7 +234,6 @@ public struct Color
 public class Texture : Object { }
 public class Texture2D : Texture { public static readonly Texture2D whiteTexture = new Texture2D { name = "white" }; }
 
-// material data only: the shader's properties and their values
 public class Material : Object
 {
     private readonly Dictionary<string, object> m_props;

@@ -6,22 +6,18 @@ namespace UnityEngine.Networking;
 public class UnityWebRequest : IDisposable
 {
     public enum Result { InProgress, Success, ConnectionError, ProtocolError }
-
     private static readonly HttpClient s_client = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
     private readonly Dictionary<string, string> m_headers = new();
     private readonly string m_url, m_method;
     public UploadHandlerRaw uploadHandler;
     public DownloadHandlerBuffer downloadHandler;
     public int timeout;
-
     public UnityWebRequest(string url, string method) => (m_url, m_method) = (url, method);
     public Result result { get; private set; }
     public long responseCode { get; private set; }
     public string error { get; private set; }
     public void SetRequestHeader(string name, string value) => m_headers[name] = value;
     public void Dispose() { }
-
-    // the operation is done once the answer or the error is in
     public AsyncOperation SendWebRequest()
     {
         var op = new AsyncOperation();
@@ -38,7 +34,6 @@ public class UnityWebRequest : IDisposable
                 downloadHandler.m_data = await response.Content.ReadAsByteArrayAsync();
                 (result, error) = response.IsSuccessStatusCode ? (Result.Success, null) : (Result.ProtocolError, $"HTTP/1.1 {responseCode} {response.ReasonPhrase}");
             }
-            catch (OperationCanceledException) { (result, error) = (Result.ConnectionError, "Request timeout"); }
             catch (Exception e) { (result, error) = (Result.ConnectionError, e.Message); }
             op.isDone = true;
         });

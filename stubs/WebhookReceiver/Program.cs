@@ -14,34 +14,17 @@ Console.WriteLine($"Listening on http://127.0.0.1:{port}/");
 while (true)
 {
     var ctx = listener.GetContext();
-    var body = new MemoryStream();
-    ctx.Request.InputStream.CopyTo(body);
-    string json = Encoding.UTF8.GetString(body.ToArray());
+    string json = new StreamReader(ctx.Request.InputStream).ReadToEnd(), answer = "bad signature";
     Console.WriteLine(json);
-    string answer;
-    string expected = Convert.ToHexStringLower(HMACSHA256.HashData(Encoding.UTF8.GetBytes(secret), body.ToArray()));
-    if (secret != "" && ctx.Request.Headers["X-Valheim-Signature"] != expected)
-    {
-        ctx.Response.StatusCode = 401;
-        answer = "bad signature";
-    }
+    string expected = Convert.ToHexStringLower(HMACSHA256.HashData(Encoding.UTF8.GetBytes(secret), Encoding.UTF8.GetBytes(json)));
+    if (secret != "" && ctx.Request.Headers["X-Valheim-Signature"] != expected) ctx.Response.StatusCode = 401;
     else
     {
-        try
-        {
-            var root = JsonDocument.Parse(json).RootElement;
-            var button = root.GetProperty("button");
-            string name = button.GetProperty("label").GetString();
-            if (name == "") name = button.GetProperty("id").GetString();
-            answer = $"{root.GetProperty("player").GetProperty("name").GetString()} pressed {name}";
-        }
-        catch (Exception e) when (e is JsonException || e is KeyNotFoundException || e is InvalidOperationException)
-        {
-            ctx.Response.StatusCode = 400;
-            answer = "bad payload";
-        }
+        var root = JsonDocument.Parse(json).RootElement;
+        var button = root.GetProperty("button");
+        string name = button.GetProperty("label").GetString();
+        answer = $"{root.GetProperty("player").GetProperty("name").GetString()} pressed {(name == "" ? button.GetProperty("id").GetString() : name)}";
     }
     Console.WriteLine($"-> {ctx.Response.StatusCode} {answer}");
-    ctx.Response.OutputStream.Write(Encoding.UTF8.GetBytes(answer));
-    ctx.Response.Close();
+    ctx.Response.Close(Encoding.UTF8.GetBytes(answer), false);
 }
