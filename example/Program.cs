@@ -31,22 +31,14 @@ public static class Program
         }
     }
 
-    private static string Option(string[] args, string name)
-    {
-        int i = Array.IndexOf(args, name);
-        return i >= 0 && i + 1 < args.Length ? args[i + 1] : null;
-    }
+    private static string Option(string[] args, string name) => args.SkipWhile(a => a != name).Skip(1).FirstOrDefault();
 
     public static void Start(bool host, int port, string playerName, string language)
     {
         Chainloader.LoadPlugins(typeof(WebhookButton).Assembly);
         Game.Start(playerName, language);
         PrefabManager.FireVanillaPrefabsAvailable();
-        if (host)
-        {
-            ZNet.instance.StartHost(port);
-            return;
-        }
+        if (host) { ZNet.instance.StartHost(port); return; }
         ZNet.instance.Connect(port);
         while (ZNet.instance.GetServerPeer() == null) Frames(0.016f);
     }
@@ -54,11 +46,7 @@ public static class Program
     public static void Frames(float seconds)
     {
         float end = Time.realtimeSinceStartup + seconds;
-        do
-        {
-            MonoBehaviour.Frame();
-            Thread.Sleep(16);
-        } while (Time.realtimeSinceStartup < end);
+        do { MonoBehaviour.Frame(); Thread.Sleep(16); } while (Time.realtimeSinceStartup < end);
     }
 
     public static GameObject Place(Vector3 at)
@@ -76,11 +64,7 @@ public static class Program
 
     public static bool Run(string line)
     {
-        if (TextInput.instance.IsVisible())
-        {
-            TextInput.instance.Submit(line);
-            return true;
-        }
+        if (TextInput.instance.IsVisible()) { TextInput.instance.Submit(line); return true; }
         string[] w = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         var player = Player.m_localPlayer;
         var me = player.transform.position;

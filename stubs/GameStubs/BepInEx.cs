@@ -16,7 +16,8 @@ namespace BepInEx
     public class BepInDependency : Attribute
     {
         public enum DependencyFlags { HardDependency = 1 }
-        public BepInDependency(string guid, DependencyFlags flags) { }
+        public readonly string DependencyGUID;
+        public BepInDependency(string guid, DependencyFlags flags) => DependencyGUID = guid;
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -40,7 +41,12 @@ namespace BepInEx.Bootstrap
         public static void LoadPlugins(Assembly assembly)
         {
             foreach (var type in assembly.GetTypes().Where(t => t.IsSubclassOf(typeof(BaseUnityPlugin)) && t.IsDefined(typeof(BepInPlugin))))
-                Plugins.Add((BaseUnityPlugin)new GameObject(type.Name).AddComponent(type));
+            {
+                var loaded = Plugins.Select(p => p.GetType().GetCustomAttribute<BepInPlugin>().GUID).Append(Jotunn.Main.ModGuid);
+                string missing = type.GetCustomAttributes<BepInDependency>().Select(d => d.DependencyGUID).Except(loaded).FirstOrDefault();
+                if (missing != null) new ManualLogSource("BepInEx").LogError($"Could not load {type.Name}: missing {missing}");
+                else Plugins.Add((BaseUnityPlugin)new GameObject(type.Name).AddComponent(type));
+            }
         }
     }
 }
@@ -95,11 +101,7 @@ namespace BepInEx.Configuration
         public ConfigDescription Description;
         public abstract object BoxedValue { get; set; }
         public string GetSerializedValue() => Convert.ToString(BoxedValue, CultureInfo.InvariantCulture);
-        public void SetSerializedValue(string text)
-        {
-            try { BoxedValue = Convert.ChangeType(text, BoxedValue.GetType(), CultureInfo.InvariantCulture); }
-            catch (Exception) { }
-        }
+        public void SetSerializedValue(string text) => BoxedValue = Convert.ChangeType(text, BoxedValue.GetType(), CultureInfo.InvariantCulture);
     }
 
     public class ConfigEntry<T> : ConfigEntryBase

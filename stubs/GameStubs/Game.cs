@@ -321,10 +321,5 @@ public class TextInput
         Console.WriteLine($"{Localization.instance.Localize(topic)} (up to {charLimit} characters):");
     }
 
-    public void Submit(string text)
-    {
-        var receiver = m_receiver;
-        m_receiver = null;
-        receiver.SetText(text);
-    }
+    public void Submit(string text) { var receiver = m_receiver; m_receiver = null; receiver.SetText(text); }
 }

@@ -80,11 +80,7 @@ public class GameObject : Object
     public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
     public T[] GetComponentsInChildren<T>(bool includeInactive) => !includeInactive && !activeInHierarchy ? new T[0]
         : m_components.OfType<T>().Concat(transform.m_children.SelectMany(c => c.gameObject.GetComponentsInChildren<T>(includeInactive))).ToArray();
-    public void SetActive(bool value)
-    {
-        m_active = value;
-        Awaken();
-    }
+    public void SetActive(bool value) { m_active = value; Awaken(); }
 
     internal void Awaken()
     {

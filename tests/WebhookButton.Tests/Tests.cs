@@ -6,8 +6,6 @@ using UnityEngine;
 using WebhookButtonMod;
 using Xunit;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 public class Jobs
 {
     static readonly StringWriter Out = new();
@@ -168,7 +166,7 @@ public class Jobs
         var b = Button();
         Program.Ward(b.transform.position);
         ModConfig.RequireWardAccess.Value = true;
-        try { Assert.Contains("HUD: Private zone of Stranger", Press(ZNetScene.instance.CreateObject(b.GetComponent<ZNetView>().GetZDO()).GetComponent<WebhookButton>())); }
+        try { Assert.Contains("HUD: Private zone of Stranger", Press(b)); }
         finally { ModConfig.RequireWardAccess.Value = false; }
         Assert.Null(s_body);
         b.Interact(Player.m_localPlayer, false, true);
