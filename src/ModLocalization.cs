@@ -14,8 +14,7 @@ namespace WebhookButtonMod
         {
             CustomLocalization loc = LocalizationManager.Instance.GetLocalization();
 
-            string lang = "English";
-            loc.AddTranslation(ref lang, new Dictionary<string, string>
+            loc.AddTranslation("English", new Dictionary<string, string>
             {
                 { "webhookbutton_name", "Webhook button" },
                 { "webhookbutton_desc", "Press it to notify the outside world." },
@@ -29,8 +28,7 @@ namespace WebhookButtonMod
                 { "webhookbutton_invalid", "Unknown button" },
             });
 
-            lang = "Polish";
-            loc.AddTranslation(ref lang, new Dictionary<string, string>
+            loc.AddTranslation("Polish", new Dictionary<string, string>
             {
                 { "webhookbutton_name", "Przycisk webhook" },
                 { "webhookbutton_desc", "Naciśnij, żeby dać znać światu zewnętrznemu." },

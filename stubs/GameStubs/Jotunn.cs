@@ -60,7 +60,7 @@ namespace Jotunn.Entities
 
     public class CustomLocalization
     {
-        public void AddTranslation(ref string language, Dictionary<string, string> tokens)
+        public void AddTranslation(in string language, Dictionary<string, string> tokens)
         {
             foreach (var t in tokens) Localization.instance.AddWord(language, t.Key, t.Value);
         }
