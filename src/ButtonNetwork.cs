@@ -1,4 +1,3 @@
-using System;
 using System.Collections;
 using System.Collections.Generic;
 using Jotunn.Entities;
@@ -129,7 +128,7 @@ namespace WebhookButtonMod
             yield return null;
 
             ZDO zdo = ZDOMan.instance.GetZDO(buttonZdo);
-            if (zdo == null || zdo.GetPrefab() != "piece_webhookbutton".GetStableHashCode())
+            if (zdo == null || zdo.GetPrefab() != ButtonPiece.PrefabName.GetStableHashCode())
             {
                 Reply(sender, Status.Invalid, 0f, "");
                 yield break;

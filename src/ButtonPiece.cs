@@ -75,11 +75,11 @@ namespace WebhookButtonMod
         /// </summary>
         private static void SetIcon(CustomPiece piece)
         {
-            if (Jotunn.Managers.GUIManager.IsHeadless()) return;
+            if (GUIManager.IsHeadless()) return;
 
             try
             {
-                var sprite = Jotunn.Managers.RenderManager.Instance.Render(piece.PiecePrefab, IconRotation);
+                var sprite = RenderManager.Instance.Render(piece.PiecePrefab, IconRotation);
                 if (sprite != null)
                 {
                     piece.Piece.m_icon = sprite;
